@@ -437,7 +437,10 @@ namespace TelriTro.Desktop
                         process.Kill();
                         // Kill is asynchronous, so the code waits up to 10 seconds for the exit.
                         // Any failure, including this timeout, is rewrapped with the port number.
-                        if (!process.WaitForExit(10000)) throw new System.TimeoutException("O processo não encerrou no prazo.");
+                        // Mono cannot wait for a process it did not start and returns false at
+                        // once; only a false after the full wait is a timeout. The ports are read again below.
+                        var killedAt = DateTime.UtcNow;
+                        if (!process.WaitForExit(10000) && DateTime.UtcNow - killedAt >= TimeSpan.FromSeconds(10)) throw new System.TimeoutException("O processo não encerrou no prazo.");
                     }
                 }
                 catch (Exception ex)
@@ -990,7 +993,10 @@ namespace TelriTro.Desktop
                         }
                     }
 
-                    if (processToWait != null && !processToWait.WaitForExit(30000))
+                    // Mono cannot wait for a process it did not start and returns false at once;
+                    // only a false after the full wait is a timeout.
+                    var stoppedAt = DateTime.UtcNow;
+                    if (processToWait != null && !processToWait.WaitForExit(30000) && DateTime.UtcNow - stoppedAt >= TimeSpan.FromSeconds(30))
                     {
                         // Qualified as System.TimeoutException because System.ServiceProcess,
                         // imported above, also declares a TimeoutException.
