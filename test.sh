@@ -3,9 +3,10 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/TelriTro.Tests.csproj -nologo -v q
+bash stubs/build.sh tests/bin/Debug/net48
 runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 status=0
-mono "$runner" tests/bin/Debug/net48/TelriTro.Tests.dll -xml tests/bin/results.xml || status=$?
+MONO_PATH=stubs/bin/gac mono "$runner" tests/bin/Debug/net48/TelriTro.Tests.dll -xml tests/bin/results.xml || status=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET
 a = ET.parse("tests/bin/results.xml").getroot().find("assembly")
