@@ -30,9 +30,7 @@ namespace TelriTro.Desktop.Tests
 
         public InstallerStandIns()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "stubs", "build.sh"))) folder = Path.GetDirectoryName(folder);
-            Stubs = Path.Combine(folder, "stubs");
+            Stubs = FindStubs();
             Work = Path.Combine(Path.GetTempPath(), "telritro-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(Work);
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "path") + ":" + Environment.GetEnvironmentVariable("PATH"));
@@ -43,6 +41,13 @@ namespace TelriTro.Desktop.Tests
             string standIn = Path.Combine(Stubs, "bin", "gac", "System.ServiceProcess.dll");
             if (loaded == null) loaded = Assembly.LoadFrom(standIn);
             Assert.True(loaded.Location.StartsWith(Stubs), "System.ServiceProcess veio de " + loaded.Location + "; ponha stubs/bin/gac no MONO_PATH.");
+        }
+
+        internal static string FindStubs()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "stubs", "build.sh"))) folder = Path.GetDirectoryName(folder);
+            return Path.Combine(folder, "stubs");
         }
 
         internal static string Run(string file, string arguments)
@@ -114,7 +119,7 @@ namespace TelriTro.Desktop.Tests
             return Path.Combine(standIns.Work, Guid.NewGuid().ToString("N").Substring(0, 8));
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -232,18 +237,26 @@ namespace TelriTro.Desktop.Tests
             HttpTools.WaitForSuccess(first.WebUrl, 30000, false);
         }
 
+        /// <summary>
+        /// What ReleaseUpdater.Apply does after Configure: download and check the published
+        /// release, then install its selective archive over the running install.
+        /// </summary>
         [Fact]
-        public void SelectiveReleaseReplacesOneWebModule()
+        public void DownloadedSelectiveReleaseReplacesOneWebModule()
         {
             InstallerRequest request = Request(NewRoot());
             Install(request);
-            string release = Path.Combine(standIns.Work, "release-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".zip");
-            using (ZipArchive archive = ZipFile.Open(release, ZipArchiveMode.Create))
-            using (StreamWriter writer = new StreamWriter(archive.CreateEntry("Web/web/ZENLANIAContagem/index.html").Open()))
-                writer.Write("<h1>Contagem 2.0</h1>");
-            InstallResult result = Engine(request).InstallSelectiveRelease(release);
-            Assert.Contains("Contagem 2.0", Get(result.WebUrl + "ZENLANIAContagem/"));
-            Assert.Contains("1.0.0", Get(result.WebUrl + "ZENLANIA/"));
+            using (PublishedRelease release = new PublishedRelease())
+            {
+                request.UpdateFromRelease = true;
+                request.UpdateSourceUrl = release.BaseUrl;
+                request.ManifestPublicKeyXml = release.PublicKeyXml;
+                InstallResult result;
+                using (ReleasePackage package = ReleaseClient.DownloadAndValidate(UpdateAgentConfiguration.FromRequest(request), (percent, text) => output.WriteLine(percent + "% " + text), output.WriteLine))
+                    result = Engine(request).InstallSelectiveRelease(package.Artifacts.ReleaseArchive);
+                Assert.Contains("Contagem 2.0", Get(result.WebUrl + "ZENLANIAContagem/"));
+                Assert.Contains("1.0.0", Get(result.WebUrl + "ZENLANIA/"));
+            }
         }
     }
 }
