@@ -1477,6 +1477,7 @@ namespace TelriTro.Desktop
             CopyExistingDirectory(Path.Combine(_request.ApiInstallPath, "certs"), Path.Combine(apiStage, "certs"));
             CopyExistingDirectory(Path.Combine(_request.ApiInstallPath, "logs"), Path.Combine(apiStage, "logs"));
             ConfigureEnvironment(Path.Combine(apiStage, ".env"), Path.Combine(apiStage, "certs"));
+            ConfigureApiXml(Path.Combine(apiStage, "ZENLANIAApi.xml"), Path.Combine(apiStage, "certs"));
 
             var modulePath = Path.Combine(apiStage, "node_modules", "@zenlania", "contagem-api");
             if (!File.Exists(Path.Combine(modulePath, "package.json")) || !File.Exists(Path.Combine(modulePath, "src", "index.js")))

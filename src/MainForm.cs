@@ -117,6 +117,7 @@ namespace TelriTro.Desktop
             close.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, Color.White);
             close.Click += delegate { Close(); };
             titleBar.Controls.Add(close);
+            close.BringToFront();
 
             var bottom = new Panel { Dock = DockStyle.Bottom, Height = 27, BackColor = ZenteRix.Primary };
             // Three near-equal columns hold the version on the left, the credit line in the centre

@@ -2,7 +2,7 @@
  * Keeps the update agent's settings and persists them as JSON in a machine-wide folder. Load reads
  * that file or falls back to defaults, FromRequest builds settings from an installer request, and
  * Configure merges the two, keeps or creates the token, and saves. Save writes through a temporary
- * file, then limits the file's access list to the current user, SYSTEM and Administrators. Several
+ * file whose access list it first limits to the current user, SYSTEM and Administrators. Several
  * members call Normalize first; it trims strings, turns null into empty and restores the default
  * source and agent port. ToInstallerRequest, GetBaseUri and ValidateForRemote turn the stored
  * settings into an update request or a checked HTTPS base address.
@@ -281,8 +281,11 @@ namespace TelriTro.Desktop
             string temp = ConfigurationPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                // UTF8Encoding(false) writes no byte-order mark; Load reads the file back as
-                // UTF-8.
+                // The temporary file is protected while still empty, so the token is never
+                // written under the folder's inherited access list. UTF8Encoding(false) writes no
+                // byte-order mark; Load reads the file back as UTF-8.
+                File.WriteAllText(temp, string.Empty);
+                ProtectConfigurationFile(temp);
                 File.WriteAllText(temp, json, new UTF8Encoding(false));
                 if (File.Exists(ConfigurationPath))
                 {
@@ -293,8 +296,8 @@ namespace TelriTro.Desktop
                     File.Move(temp, ConfigurationPath);
                 }
 
-                // Permissions are set after the new content is already in place, so a failure here
-                // throws even though the file has been updated.
+                // File.Replace keeps the replaced file's access list, so it is set again here; a
+                // failure here throws even though the file has been updated.
                 ProtectConfigurationFile(ConfigurationPath);
             }
             finally

@@ -197,8 +197,8 @@ namespace TelriTro.Desktop.Tests
 
         /// <summary>
         /// Status is idle before any apply. Apply answers 202 at once and runs in the background; status then reports how it ended
-        /// (under Mono, UpdateAgentConfiguration.Save fails at its ACL step). While an operation is
-        /// active, another apply gets 409 with that operation's id.
+        /// (under Mono, UpdateAgentConfiguration.Save fails at its ACL step, before agent.json is
+        /// touched). While an operation is active, another apply gets 409 with that operation's id.
         /// </summary>
         [Fact]
         public void StatusIsIdleUntilAnApplyIsAcceptedThenReportsHowItEnded()
@@ -206,6 +206,7 @@ namespace TelriTro.Desktop.Tests
             Dictionary<string, object> body, status;
             Assert.Equal(200, Send("GET", "/api/update/status", RunningAgent.Token, out status));
             Assert.Equal("Idle", status["status"]);
+            string written = File.ReadAllText(UpdateAgentConfiguration.ConfigurationPath);
             Assert.Equal(202, Send("POST", "/api/update/apply", RunningAgent.Token, out body));
             string id = (string)body["operationId"];
             for (int i = 0; i < 100; i++)
@@ -218,6 +219,9 @@ namespace TelriTro.Desktop.Tests
             Assert.Equal(id, status["operationId"]);
             Assert.NotEqual("Running", status["status"]);
             Assert.Contains(((ArrayList)status["logs"]).Cast<string>(), line => line.EndsWith("Carregando a configuração do agente."));
+            // Save could not protect its file, so agent.json is left as it was and no copy of it stays.
+            Assert.Equal(written, File.ReadAllText(UpdateAgentConfiguration.ConfigurationPath));
+            Assert.Empty(Directory.GetFiles(UpdateAgentConfiguration.ConfigurationDirectory, "*.tmp"));
 
             AgentOperation active = new AgentOperation();
             typeof(UpdateAgentRuntime).GetField("operation", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(agent.Runtime, active);

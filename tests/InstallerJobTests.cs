@@ -7,12 +7,14 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -256,6 +258,29 @@ namespace TelriTro.Desktop.Tests
                     result = Engine(request).InstallSelectiveRelease(package.Artifacts.ReleaseArchive);
                 Assert.Contains("Contagem 2.0", Get(result.WebUrl + "ZENLANIAContagem/"));
                 Assert.Contains("1.0.0", Get(result.WebUrl + "ZENLANIA/"));
+            }
+
+            // A selective release carrying the API, applied with another API port than its XML's.
+            string apiRelease = Path.Combine(standIns.Work, Guid.NewGuid().ToString("N").Substring(0, 8) + ".zip");
+            using (ZipArchive zip = ZipFile.Open(apiRelease, ZipArchiveMode.Create))
+                foreach (string file in Directory.GetFiles(request.ApiInstallPath, "*", SearchOption.AllDirectories))
+                    zip.CreateEntryFromFile(file, "ZENLANIAApi/" + file.Substring(request.ApiInstallPath.Length + 1));
+            request.ApiPort = FreePort();
+            Assert.Contains("\"contagem\":\"1.2.0\"", Get(Engine(request).InstallSelectiveRelease(apiRelease).ApiUrl));
+        }
+
+        /// <summary>
+        /// The title bar's close button lies above the title label that fills the bar, so a click
+        /// on it reaches it.
+        /// </summary>
+        [Fact]
+        public void CloseButtonIsOnTopOfTheTitle()
+        {
+            using (MainForm form = new MainForm())
+            {
+                Button close = form.Controls.OfType<Panel>().SelectMany(panel => panel.Controls.OfType<Button>()).Single(button => button.Text.EndsWith("Fechar"));
+                Point center = new Point(close.Left + close.Width / 2, close.Top + close.Height / 2);
+                Assert.Same(close, close.Parent.GetChildAtPoint(center));
             }
         }
     }
