@@ -72,7 +72,7 @@ namespace TelriTro.Desktop
             StartPosition = FormStartPosition.CenterScreen;
             MinimumSize = new Size(900, 690);
             Size = new Size(1060, 760);
-            BackColor = Color.FromArgb(248, 247, 252);
+            BackColor = InstallerTheme.Background;
             Font = new Font("Segoe UI", 9F);
             AutoScaleMode = AutoScaleMode.Dpi;
             BuildLayout();
@@ -87,10 +87,10 @@ namespace TelriTro.Desktop
         /// </summary>
         private void BuildLayout()
         {
-            BackColor = ZenteRix.Background;
+            BackColor = InstallerTheme.Background;
             MinimumSize = new Size(760, 660);
 
-            var titleBar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = ZenteRix.Primary };
+            var titleBar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = InstallerTheme.Primary };
             var title = new Label
             {
                 Text = "TelriTro",
@@ -107,7 +107,7 @@ namespace TelriTro.Desktop
                 Text = "←  Fechar",
                 FlatStyle = FlatStyle.Flat,
                 ForeColor = Color.White,
-                BackColor = ZenteRix.Primary,
+                BackColor = InstallerTheme.Primary,
                 Font = new Font("Segoe UI", 10F, FontStyle.Bold),
                 Location = new Point(16, 10),
                 Size = new Size(124, 36),
@@ -119,7 +119,7 @@ namespace TelriTro.Desktop
             titleBar.Controls.Add(close);
             close.BringToFront();
 
-            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 27, BackColor = ZenteRix.Primary };
+            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 27, BackColor = InstallerTheme.Primary };
             // Three near-equal columns hold the version on the left, the credit line in the centre
             // and a status word on the right.
             var footer = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(10, 0, 10, 0) };
@@ -132,19 +132,19 @@ namespace TelriTro.Desktop
             bottom.Controls.Add(footer);
             // The scrollable host for all groups; its scroll height comes from AutoScrollMinSize,
             // which relayout sets.
-            var content = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(20, 18, 20, 24), BackColor = ZenteRix.Background };
+            var content = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(20, 18, 20, 24), BackColor = InstallerTheme.Background };
 
             var heading = new Label
             {
                 Text = "Configuração do JalriRen",
                 Font = new Font("Segoe UI", 16F, FontStyle.Regular),
-                ForeColor = ZenteRix.Text,
+                ForeColor = InstallerTheme.Text,
                 AutoSize = true,
             };
             var subtitle = new Label
             {
                 Text = "Instale, atualize ou repare os componentes em uma única operação.",
-                ForeColor = ZenteRix.MutedText,
+                ForeColor = InstallerTheme.MutedText,
                 AutoSize = true,
             };
             content.Controls.Add(heading);
@@ -166,8 +166,8 @@ namespace TelriTro.Desktop
             var apiPath = new Label
             {
                 Text = Path.Combine(_installRoot.Text.Trim(), "PridaTor"),
-                ForeColor = ZenteRix.Text,
-                BackColor = ZenteRix.PrimaryContainer,
+                ForeColor = InstallerTheme.Text,
+                BackColor = InstallerTheme.PrimaryContainer,
                 Padding = new Padding(8, 4, 8, 2),
             };
             settings.Controls.Add(apiPath);
@@ -201,7 +201,7 @@ namespace TelriTro.Desktop
             _https.CheckedChanged += delegate { UpdateHttpsControls(); };
             security.Controls.Add(_https);
             _httpsHelp.Text = "Use HTTPS: o PridaTor e o ZENLANIA Web usam HTTPS diretamente. A porta Web muda para 443 automaticamente.";
-            _httpsHelp.ForeColor = ZenteRix.MutedText;
+            _httpsHelp.ForeColor = InstallerTheme.MutedText;
             _httpsHelp.AutoSize = true;
             security.Controls.Add(_httpsHelp);
 
@@ -253,7 +253,7 @@ namespace TelriTro.Desktop
             _progress.Maximum = 100;
             progressPanel.Controls.Add(_progress);
             _progressText.Text = "Pronto para verificar o ambiente.";
-            _progressText.ForeColor = ZenteRix.MutedText;
+            _progressText.ForeColor = InstallerTheme.MutedText;
             progressPanel.Controls.Add(_progressText);
             // SelectedIndex was set before the handler above was attached, so that handler did not
             // fire; the caption is set here explicitly for the same reason.
@@ -268,7 +268,7 @@ namespace TelriTro.Desktop
             _log.BackColor = Color.FromArgb(250, 251, 252);
             _log.ReadOnly = true;
             _log.Font = new Font("Consolas", 9F);
-            _log.ForeColor = ZenteRix.Text;
+            _log.ForeColor = InstallerTheme.Text;
             logGroup.Controls.Add(_log);
             WriteLog("TelriTro " + InstallerVersion + " pronto.");
 
@@ -372,13 +372,13 @@ namespace TelriTro.Desktop
                     _certificate.Location = new Point(certificateX, 124);
                     _certificate.Size = new Size(available, 29);
                     browseCertificate.Location = new Point(_certificate.Right + 10, 123);
-                    browseCertificate.Size = new Size(38, 30);
+                    browseCertificate.Size = new Size(certificateBrowseWidth, 30);
                     int keyColumnX = browseCertificate.Right + 10;
                     keyLabel.Location = new Point(keyColumnX, 103);
                     _key.Location = new Point(keyColumnX, 124);
                     _key.Size = new Size(certificateFieldWidth, 29);
                     browseKey.Location = new Point(_key.Right + 10, 123);
-                    browseKey.Size = new Size(38, 30);
+                    browseKey.Size = new Size(certificateBrowseWidth, 30);
                 }
                 y += security.Height + 14;
 
@@ -764,12 +764,12 @@ namespace TelriTro.Desktop
         }
 
         /// <summary>
-        /// Creates a TorteRix with the given title and placeholder bounds; relayout sets its real
+        /// Creates a GroupPanel with the given title and placeholder bounds; relayout sets its real
         /// location and size.
         /// </summary>
-        private static TorteRix CreateGroup(string text, int x, int y, int width, int height)
+        private static GroupPanel CreateGroup(string text, int x, int y, int width, int height)
         {
-            return new TorteRix
+            return new GroupPanel
             {
                 Title = text,
                 Location = new Point(x, y),
@@ -789,7 +789,7 @@ namespace TelriTro.Desktop
                 Text = text,
                 Location = new Point(x, y),
                 Size = new Size(width, 20),
-                ForeColor = ZenteRix.MutedText,
+                ForeColor = InstallerTheme.MutedText,
                 Font = new Font("Segoe UI", 8.5F),
             };
             parent.Controls.Add(label);
@@ -846,7 +846,7 @@ namespace TelriTro.Desktop
             button.FlatAppearance.BorderSize = 0;
             button.FlatAppearance.MouseOverBackColor = Color.FromArgb(0, 82, 121);
             button.FlatAppearance.MouseDownBackColor = Color.FromArgb(0, 72, 106);
-            button.BackColor = ZenteRix.Primary;
+            button.BackColor = InstallerTheme.Primary;
             button.ForeColor = Color.White;
             button.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
             // The primary style uses corner radius 9 and the secondary style radius 8.
@@ -856,12 +856,12 @@ namespace TelriTro.Desktop
         private static void StyleSecondaryButton(Button button)
         {
             button.FlatStyle = FlatStyle.Flat;
-            button.FlatAppearance.BorderColor = ZenteRix.Outline;
+            button.FlatAppearance.BorderColor = InstallerTheme.Outline;
             button.FlatAppearance.BorderSize = 1;
-            button.FlatAppearance.MouseOverBackColor = ZenteRix.PrimaryContainer;
+            button.FlatAppearance.MouseOverBackColor = InstallerTheme.PrimaryContainer;
             button.FlatAppearance.MouseDownBackColor = Color.FromArgb(210, 232, 242);
             button.BackColor = Color.White;
-            button.ForeColor = ZenteRix.Primary;
+            button.ForeColor = InstallerTheme.Primary;
             button.Font = new Font("Segoe UI", 9F, FontStyle.Regular);
             ApplyRoundedCorners(button, 8);
         }
@@ -869,7 +869,7 @@ namespace TelriTro.Desktop
         private static void StyleInput(Control control)
         {
             control.BackColor = Color.White;
-            control.ForeColor = ZenteRix.Text;
+            control.ForeColor = InstallerTheme.Text;
             control.Font = new Font("Segoe UI", 9.5F, FontStyle.Regular);
         }
 
@@ -889,7 +889,7 @@ namespace TelriTro.Desktop
                 // The rectangle is one pixel smaller than the control so the rounded edge falls
                 // inside its bounds. The path can be disposed straight after, because the Region
                 // copies its shape when constructed.
-                using (var path = ZenteRix.CreateRoundedPath(new Rectangle(0, 0, control.Width - 1, control.Height - 1), radius))
+                using (var path = InstallerTheme.CreateRoundedPath(new Rectangle(0, 0, control.Width - 1, control.Height - 1), radius))
                 {
                     control.Region = new Region(path);
                 }

@@ -1,5 +1,5 @@
 /*
- * The installer window's palette and drawing helpers, and TorteRix, the titled rounded panel that
+ * The installer window's palette and drawing helpers, and GroupPanel, the titled rounded panel that
  * groups the window's fields.
  */
 using System;
@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace TelriTro.Desktop
 {
-    internal static class ZenteRix
+    internal static class InstallerTheme
     {
         internal static readonly Color Background = Color.FromArgb(248, 247, 252);
         internal static readonly Color Primary = Color.FromArgb(0, 97, 142);
@@ -34,13 +34,13 @@ namespace TelriTro.Desktop
     /// <summary>
     /// A white rounded panel with its title drawn at the top left.
     /// </summary>
-    internal sealed class TorteRix : Panel
+    internal sealed class GroupPanel : Panel
     {
         private string title = string.Empty;
 
-        public TorteRix()
+        public GroupPanel()
         {
-            BackColor = ZenteRix.Background;
+            BackColor = InstallerTheme.Background;
             DoubleBuffered = true;
             ResizeRedraw = true;
         }
@@ -55,9 +55,9 @@ namespace TelriTro.Desktop
         {
             base.OnPaint(e);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using (GraphicsPath path = ZenteRix.CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), 12))
+            using (GraphicsPath path = InstallerTheme.CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), 12))
             using (SolidBrush fill = new SolidBrush(Color.White))
-            using (Pen border = new Pen(ZenteRix.Outline))
+            using (Pen border = new Pen(InstallerTheme.Outline))
             {
                 e.Graphics.FillPath(fill, path);
                 e.Graphics.DrawPath(border, path);
@@ -65,7 +65,7 @@ namespace TelriTro.Desktop
 
             using (Font font = new Font("Segoe UI", 11F, FontStyle.Bold))
             {
-                TextRenderer.DrawText(e.Graphics, title, font, new Point(14, 12), ZenteRix.Primary);
+                TextRenderer.DrawText(e.Graphics, title, font, new Point(14, 12), InstallerTheme.Primary);
             }
         }
     }
