@@ -884,10 +884,9 @@ namespace TelriTro.Desktop
             var service = new XmlDocument();
             service.Load(xmlPath);
             SetXmlEnvironment(service, "WEB_PORT", _request.WebPort.ToString());
-            var httpsActive = _request.UseHttps;
-            SetXmlEnvironment(service, "HTTPS_ENABLED", httpsActive ? "true" : "false");
-            SetXmlEnvironment(service, "TLS_CERT_FILE", httpsActive ? Path.Combine(_request.WebInstallPath, "certs", "server.crt") : string.Empty);
-            SetXmlEnvironment(service, "TLS_KEY_FILE", httpsActive ? Path.Combine(_request.WebInstallPath, "certs", "server.key") : string.Empty);
+            SetXmlEnvironment(service, "HTTPS_ENABLED", _request.UseHttps ? "true" : "false");
+            SetXmlEnvironment(service, "TLS_CERT_FILE", _request.UseHttps ? Path.Combine(_request.WebInstallPath, "certs", "server.crt") : string.Empty);
+            SetXmlEnvironment(service, "TLS_KEY_FILE", _request.UseHttps ? Path.Combine(_request.WebInstallPath, "certs", "server.key") : string.Empty);
             using (var writer = XmlWriter.Create(xmlPath, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true }))
             {
                 service.Save(writer);
@@ -1400,8 +1399,6 @@ namespace TelriTro.Desktop
                 if (webChanged) webUpdate = new DirectoryUpdate(_request.WebInstallPath, webStage, Path.Combine(_backupPath, "Web-anterior"));
 
                 InstallResult result = null;
-                var capturedApiUpdate = apiUpdate;
-                var capturedWebUpdate = webUpdate;
                 UpdateWorkflow.Run(
                     () =>
                     {
@@ -1411,8 +1408,8 @@ namespace TelriTro.Desktop
                     () =>
                     {
                         _progress(68, "Substituindo somente os componentes presentes no ZIP...");
-                        if (capturedApiUpdate != null) capturedApiUpdate.Apply();
-                        if (capturedWebUpdate != null) capturedWebUpdate.Apply();
+                        if (apiUpdate != null) apiUpdate.Apply();
+                        if (webUpdate != null) webUpdate.Apply();
                     },
                     () =>
                     {
@@ -1424,7 +1421,7 @@ namespace TelriTro.Desktop
                         _progress(91, "Validando os serviços e módulos atualizados...");
                         result = ValidateSelectiveServices(apiChanged, webChanged, webModules);
                     },
-                    () => RestoreSelectiveBackup(capturedApiUpdate, capturedWebUpdate, apiChanged, webChanged),
+                    () => RestoreSelectiveBackup(apiUpdate, webUpdate, apiChanged, webChanged),
                     _log);
                 _progress(100, "Atualização seletiva concluída.");
                 return result;

@@ -5,12 +5,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Security;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace TelriTro.Desktop
