@@ -510,7 +510,7 @@ namespace TelriTro.Desktop
             // 30-second limits apply to connecting and to each read, not to the whole download.
             request.Timeout = 30000;
             request.ReadWriteTimeout = 30000;
-            request.UserAgent = "TelriTro/Phase1";
+            request.UserAgent = "TelriTro";
             return request;
         }
 

@@ -389,7 +389,7 @@ namespace TelriTro.Desktop
         {
             string expected = configuration == null ? String.Empty : configuration.Token;
             string supplied = request.Headers["X-ZENLANIA-Update-Token"] ?? String.Empty;
-            return FixedEquals(expected, supplied);
+            return FixedTimeEquals(expected, supplied);
         }
 
         /// <summary>
@@ -397,7 +397,7 @@ namespace TelriTro.Desktop
         /// mismatch. The length XOR makes any length difference fail. For example, "abc" against
         /// "ab" gives 3^2 = 1, which is non-zero, so the result is false.
         /// </summary>
-        private static bool FixedEquals(string expected, string supplied)
+        private static bool FixedTimeEquals(string expected, string supplied)
         {
             if (expected == null)
             {
